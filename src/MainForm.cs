@@ -131,10 +131,10 @@ namespace Lanreria.Firpta
 
         void ClearContent(string title,string subtitle)
         {
-            // Gathers before clearing, because the old screen's controls are disposed by
-            // Controls.Clear and their values can no longer be read afterwards.
+            // Gathers before clearing, because the old screen's controls are disposed here and
+            // their values can no longer be read afterwards.
             GatherMatter();
-            content.Controls.Clear(); content.AutoScrollPosition = new Point(0,0);
+            while(content.Controls.Count>0)content.Controls[0].Dispose(); content.AutoScrollPosition = new Point(0,0);
             Label t = new Label(); t.Text=title; t.Font=new Font("Segoe UI",18,FontStyle.Bold); t.ForeColor=navy; t.AutoSize=true; t.Location=new Point(22,16); content.Controls.Add(t);
             Label s = new Label(); s.Text=subtitle; s.ForeColor=Color.FromArgb(89,106,118); s.AutoSize=true; s.Location=new Point(24,54); content.Controls.Add(s);
         }
@@ -161,7 +161,7 @@ namespace Lanreria.Firpta
 
         void ShowDashboard()
         {
-            GatherMatter(); content.Controls.Clear(); content.AutoScrollPosition = new Point(0,0);
+            GatherMatter(); while(content.Controls.Count>0)content.Controls[0].Dispose(); content.AutoScrollPosition = new Point(0,0);
             PictureBox banner = new PictureBox(); banner.Location=new Point(24,18); banner.Size=new Size(Math.Max(760, content.ClientSize.Width-60),245); banner.Anchor=AnchorStyles.Top|AnchorStyles.Left|AnchorStyles.Right; banner.SizeMode=PictureBoxSizeMode.StretchImage; banner.Image=LoadHeroImage(); content.Controls.Add(banner);
             Button testBtn=new Button(); testBtn.Text="Prefill Test Data"; testBtn.Width=165; testBtn.Height=38; testBtn.Location=new Point(24,278); testBtn.BackColor=green; testBtn.ForeColor=Color.White; testBtn.FlatStyle=FlatStyle.Flat; testBtn.FlatAppearance.BorderSize=0; testBtn.Click+=delegate{PrefillTestData();}; content.Controls.Add(testBtn);
             Button regBtn=new Button(); regBtn.Text="Register Software"; regBtn.Width=165; regBtn.Height=38; regBtn.Location=new Point(Math.Max(210,content.ClientSize.Width-200),278); regBtn.Anchor=AnchorStyles.Top|AnchorStyles.Right; regBtn.BackColor=gold; regBtn.ForeColor=navy; regBtn.FlatStyle=FlatStyle.Flat; regBtn.FlatAppearance.BorderSize=0; regBtn.Font=new Font("Segoe UI",9,FontStyle.Bold); regBtn.Click+=delegate{ShowRegister();}; content.Controls.Add(regBtn);
@@ -320,10 +320,10 @@ namespace Lanreria.Firpta
 
         DataGridView BaseGrid(Panel p)
         {
-            DataGridView g=new DataGridView(); g.AutoGenerateColumns=false; g.AllowUserToAddRows=true; g.AllowUserToDeleteRows=true; g.RowHeadersVisible=false; g.BackgroundColor=Color.White; g.BorderStyle=BorderStyle.None; g.Dock=DockStyle.Fill; g.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.DisplayedCells;
+            DataGridView g=new DataGridView(); g.AutoGenerateColumns=false; g.AllowUserToAddRows=true; g.AllowUserToDeleteRows=true; g.RowHeadersVisible=false; g.BackgroundColor=Color.White; g.BorderStyle=BorderStyle.None; g.Dock=DockStyle.Fill;
             p.Controls.Add(g); return g;
         }
-        void StyleGrid(DataGridView g){ foreach(DataGridViewColumn c in g.Columns) c.DefaultCellStyle.BackColor=lightBlue; if(g.Columns.Count>0)g.Columns[0].MinimumWidth=180; }
+        void StyleGrid(DataGridView g){ g.AutoSizeColumnsMode=DataGridViewAutoSizeColumnsMode.DisplayedCells; foreach(DataGridViewColumn c in g.Columns) c.DefaultCellStyle.BackColor=lightBlue; if(g.Columns.Count>0)g.Columns[0].MinimumWidth=180; }
 
         void ShowBuyers()
         {

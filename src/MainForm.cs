@@ -574,7 +574,7 @@ namespace Lanreria.Firpta
             t.Prepare8288B=true;
             t.CertificateApplicantType="Transferor";
             t.CertificateReason="Maximum tax liability is less than required withholding";
-            t.PropertyUse="Residence";
+            t.PropertyUse="Personal";
             t.InterestType="Real property";
             t.CertificateMailingAddress="456 Calle Serrano, Madrid 28001, Spain";
             t.CertificatePhone="+34 91 555 0199";

@@ -67,8 +67,8 @@ namespace Lanreria.Firpta.Tests
             int pos = int.Parse(starts[starts.Count - 1].Groups[1].Value);
             Assert.StartsWith("xref\n", pdf.Substring(pos));
             int checkedEntries = 0;
-            Match section = Regex.Match(pdf.Substring(pos + 5), @"^(\d+) (\d+)\n");
             pos += 5;
+            Match section = Regex.Match(pdf.Substring(pos), @"^(\d+) (\d+)\n");
             while (section.Success)
             {
                 int first = int.Parse(section.Groups[1].Value), count = int.Parse(section.Groups[2].Value);

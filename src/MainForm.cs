@@ -529,10 +529,11 @@ namespace Lanreria.Firpta
                 // when the grid is torn down by the next screen.
                 if(buyerGrid!=null && !buyerGrid.IsDisposed)buyerGrid.EndEdit();
                 if(sellerGrid!=null && !sellerGrid.IsDisposed)sellerGrid.EndEdit();
-                // Copies the grid-edited bindings back into the matter; ExportPackage, the
-                // previews and the calculator read matter.Buyers and matter.Sellers, not the
-                // bindings.
+                // Copies the grid-edited bindings back into the matter, leaving out parties with no
+                // name (blank rows a grid leaves behind); ExportPackage, the previews and the
+                // calculator read matter.Buyers and matter.Sellers, not the bindings.
                 matter.Buyers=new List<Party>(buyers); matter.Sellers=new List<Party>(sellers); UpdateTitle();
+                matter.Buyers.RemoveAll(p => string.IsNullOrWhiteSpace(p.Name)); matter.Sellers.RemoveAll(p => string.IsNullOrWhiteSpace(p.Name));
             }
             catch { }
         }

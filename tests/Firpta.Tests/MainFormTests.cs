@@ -25,6 +25,11 @@ namespace Lanreria.Firpta.Tests
             Find<Button>(f, b => b.Text == step).PerformClick();
         }
 
+        static BindingList<Party> Sellers(MainForm f)
+        {
+            return (BindingList<Party>)typeof(MainForm).GetField("sellers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+        }
+
         [Fact]
         public void StartsOnANewMatter()
         {
@@ -52,13 +57,28 @@ namespace Lanreria.Firpta.Tests
             using (var f = new MainForm())
             {
                 f.Show();
-                var sellers = (BindingList<Party>)typeof(MainForm).GetField("sellers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                var sellers = Sellers(f);
                 sellers.Add(new Party { Name = "Garcia International, Ltd.", OwnershipPercent = 60m });
                 sellers.Add(new Party { Name = "Elena Garcia", OwnershipPercent = 40m });
                 Navigate(f, "3. Sellers / Transferors");
                 DataGridView grid = Find<DataGridView>(f, g => true);
                 Assert.Equal("Elena Garcia", grid.Rows[1].Cells[0].Value);
                 Assert.Equal(DataGridViewAutoSizeColumnsMode.DisplayedCells, grid.AutoSizeColumnsMode);
+            }
+        }
+
+        [Fact]
+        public void BlankSellerRowsAreNotCountedAsSellers()
+        {
+            using (var f = new MainForm())
+            {
+                f.Show();
+                var sellers = Sellers(f);
+                sellers.Add(new Party { Name = "Hans Mueller", OwnershipPercent = 60m });
+                sellers.Add(new Party());
+                Navigate(f, "3. Sellers / Transferors");
+                Navigate(f, "5. Form 8288");
+                Assert.Contains("count as one form per seller): 1" + System.Environment.NewLine, Find<TextBox>(f, t => t.Multiline).Text);
             }
         }
     }

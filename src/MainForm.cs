@@ -623,8 +623,10 @@ namespace Lanreria.Firpta
             seller2.IsForeignPerson=true;
             t.Sellers.Add(seller2);
 
-            // Swaps in the sample matter and clears currentFile so the next Save prompts for a new
+            // Disposes the old screen so ShowDashboard does not gather its values into the sample
+            // matter, then swaps that in and clears currentFile so the next Save prompts for a new
             // path rather than overwriting the file that was open.
+            while(content.Controls.Count>0)content.Controls[0].Dispose();
             matter=t;
             currentFile="";
             buyers=new BindingList<Party>(matter.Buyers);
@@ -646,6 +648,7 @@ namespace Lanreria.Firpta
 
         void NewMatter()
         {
+            while(content.Controls.Count>0)content.Controls[0].Dispose();
             matter=new Matter(); currentFile=""; buyers=new BindingList<Party>(matter.Buyers); sellers=new BindingList<Party>(matter.Sellers); UpdateTitle(); ShowDashboard();
         }
 
@@ -656,8 +659,9 @@ namespace Lanreria.Firpta
                 if(dlg.ShowDialog(this)==DialogResult.OK)
                 {
                     // State changes only after LoadMatter succeeds, so a failed open leaves the
-                    // current matter untouched.
-                    try{matter=Storage.LoadMatter(dlg.FileName);currentFile=dlg.FileName;buyers=new BindingList<Party>(matter.Buyers);sellers=new BindingList<Party>(matter.Sellers);UpdateTitle();ShowDashboard();}
+                    // current matter untouched; the old screen is disposed first so ShowDashboard
+                    // does not gather its values into the loaded matter.
+                    try{Matter loaded=Storage.LoadMatter(dlg.FileName);while(content.Controls.Count>0)content.Controls[0].Dispose();matter=loaded;currentFile=dlg.FileName;buyers=new BindingList<Party>(matter.Buyers);sellers=new BindingList<Party>(matter.Sellers);UpdateTitle();ShowDashboard();}
                     catch(Exception ex){MessageBox.Show("Could not open the matter.\r\n\r\n"+ex.Message,"Open Matter",MessageBoxButtons.OK,MessageBoxIcon.Error);}
                 }
             }
@@ -788,12 +792,10 @@ namespace Lanreria.Firpta
             {
                 if(dlg.ShowDialog(this)!=DialogResult.OK)return;
                 string folder=Path.Combine(dlg.SelectedPath, SafeFileName(matter.MatterName)+" - FIRPTA Package");
-                // The folder is created before the try, so a failure creating it is not caught by
-                // the package error message; an existing folder is reused and same-named files in
-                // it are overwritten.
-                Directory.CreateDirectory(folder);
+                // An existing folder is reused and same-named files in it are overwritten.
                 try
                 {
+                    Directory.CreateDirectory(folder);
                     PdfForms.GenerateForm8288(matter,firm,Path.Combine(folder,"Form-8288.pdf"));
                     PdfForms.GenerateForm8288A(matter,Path.Combine(folder,"Forms-8288-A.pdf"));
                     // Form 8288-B is written only when the matter is marked to prepare it.

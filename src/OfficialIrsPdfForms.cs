@@ -83,9 +83,9 @@ namespace Lanreria.Firpta
             // becomes empty, so the description can stand alone.
             string propertyForF8288 = (m.PropertyAddress ?? "") + (String.IsNullOrWhiteSpace(m.PropertyDescription) ? "" : " - " + m.PropertyDescription);
             AddWrappedFitPt(c, propertyForF8288, 64.6, 252, 576.00, 326.0, 8.0, 6.4, 92, 12.0, 5, false);
-            c.TextBoxPt(64.6, 352, 223.00, 371.0, 8.0, 6.5, m.TransferDate.ToString("MM/dd/yyyy"), false);
+            c.TextBoxPt(64.6, 352, 223.00, 371.0, 8.0, 6.5, m.TransferDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), false);
             if (m.IrsWithholdingCertificateIssued)
-                c.TextBoxPt(223.00, 352, 381.5, 371.0, 8.0, 6.5, m.WithholdingCertificateDate.ToString("MM/dd/yyyy"), false);
+                c.TextBoxPt(223.00, 352, 381.5, 371.0, 8.0, 6.5, m.WithholdingCertificateDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), false);
             c.TextBoxPt(381.6, 352, 576.00, 371.0, 8.0, 6.5, ForeignSellers(m).Count.ToString(CultureInfo.InvariantCulture), false);
             c.TextBoxRightPt(389.0, 394.0, 467.00, 410.0, 8.0, 6.6, Amt(q.AmountSubjectToWithholding), false);
             // The 10% and 15% lines are filled only when no certificate was issued. An issued
@@ -188,7 +188,7 @@ namespace Lanreria.Firpta
             c.TextBoxPt(70.00, 323, 575.00, 335.0, 7.5, 6.0, line2, false);
             c.TextBoxPt(445.00, 299, 575.00, 311.0, 7.5, 6.0, phone, false);
             // Part 4: transaction details
-            c.TextBoxCenterPt(245.00, 348, 330.00, 360.0, 7.6, 6.2, m.TransferDate.ToString("MM/dd/yyyy"), false);
+            c.TextBoxCenterPt(245.00, 348, 330.00, 360.0, 7.6, 6.2, m.TransferDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), false);
             c.TextBoxRightPt(425.00, 348, 510.00, 360.0, 7.6, 6.2, Amt(m.AmountRealized), false);
             string it = (m.InterestType ?? "").ToLowerInvariant();
             // The order matters. "real property holding ..." contains "real", so the "holding"

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
@@ -33,10 +34,9 @@ namespace Lanreria.Firpta
         public static void GenerateSummary(Matter m, string path)
         {
             var pages = new List<Bitmap> { RenderSummary(m) };
-            ImagePdfWriter.Save(path, pages);
-            // The bitmaps are disposed only after Save has used them. If Save throws, they are not
-            // disposed here.
-            DisposePages(pages);
+            // The bitmaps are disposed after Save has used them, also when Save throws.
+            try { ImagePdfWriter.Save(path, pages); }
+            finally { DisposePages(pages); }
         }
 
         // Pages are temporary raster workpapers that are immediately embedded in the PDF.
@@ -312,13 +312,13 @@ namespace Lanreria.Firpta
                 Line(g, 800, r34y, 800, r34y + r34h, 0.9f);
                 T(g, "3", 80, r34y + 9, 20, 18, 8.5f, true);
                 T(g, "Date of transfer", 112, r34y + 9, 300, 18, 8.2f, false);
-                T(g, m.TransferDate.ToString("MM/dd/yyyy"), 112, r34y + 31, 300, 24, 9.2f, true);
+                T(g, m.TransferDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 112, r34y + 31, 300, 24, 9.2f, true);
                 T(g, "4", 484, r34y + 9, 20, 18, 8.5f, true);
                 T(g, "Date of withholding certificate or", 510, r34y + 9, 280, 18, 8.2f, false);
                 T(g, "date of distribution (see instructions)", 510, r34y + 27, 280, 18, 8.2f, false);
                 // The certificate date is printed only when a certificate was issued, so a
                 // leftover date on the matter does not leak onto the form.
-                T(g, m.IrsWithholdingCertificateIssued ? m.WithholdingCertificateDate.ToString("MM/dd/yyyy") : "", 510, r34y + 47, 250, 18, 9.0f, true);
+                T(g, m.IrsWithholdingCertificateIssued ? m.WithholdingCertificateDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture) : "", 510, r34y + 47, 250, 18, 9.0f, true);
                 T(g, "5", 816, r34y + 9, 20, 18, 8.5f, true);
                 T(g, "Number of Forms 8288-A or 8288-C attached", 842, r34y + 9, 350, 36, 8.2f, false);
                 // Line 5 counts the foreign sellers, the same list that gets one 8288-A each.
@@ -552,7 +552,7 @@ namespace Lanreria.Firpta
                 T(g, "1", leftPartMid+7, top+6, 18, 17, 7.8f, true);
                 T(g, "Date of transfer", leftPartMid+26, top+6, 190, 17, 7.6f, false);
                 T(g, "(mm/dd/yyyy)", leftPartMid+26, top+23, 140, 17, 7.3f, false);
-                TC(g, m.TransferDate.ToString("MM/dd/yyyy"), leftPartMid+15, top+48, amountCol-leftPartMid-28, 22, 8.6f, true);
+                TC(g, m.TransferDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), leftPartMid+15, top+48, amountCol-leftPartMid-28, 22, 8.6f, true);
 
                 // Line 2
                 T(g, "2", leftPartMid+7, 140, 18, 17, 7.8f, true);
@@ -734,7 +734,7 @@ namespace Lanreria.Firpta
                 yy += 11;
                 T(g, "6", 80, yy, 25, 20, 8.7f, true); T(g, "Description of U.S. real property transaction:", 112, yy, 520, 20, 10.1f, false);
                 yy += 30;
-                T(g, "a", 88, yy, 18, 20, 8.4f, true); T(g, "Date of transfer (month, day, year) (see inst.)", 112, yy, 410, 20, 8.2f, false); T(g, m.TransferDate.ToString("MM/dd/yyyy"), 430, yy, 165, 20, 8.6f, true);
+                T(g, "a", 88, yy, 18, 20, 8.4f, true); T(g, "Date of transfer (month, day, year) (see inst.)", 112, yy, 410, 20, 8.2f, false); T(g, m.TransferDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), 430, yy, 165, 20, 8.6f, true);
                 T(g, "b", 700, yy, 18, 20, 8.4f, true); T(g, "Contract price", 728, yy, 125, 20, 8.2f, false); T(g, "$", 862, yy, 15, 20, 8.2f, false); DashLine(g, 880, yy + 16, 1110, yy + 16, 0.7f); TR(g, Amt(m.AmountRealized), 885, yy - 1, 220, 20, 8.6f, true);
                 yy += 31;
                 T(g, "c", 88, yy, 18, 20, 8.4f, true); T(g, "Type of interest transferred:", 112, yy, 225, 20, 8.2f, false);

@@ -46,7 +46,12 @@ namespace Lanreria.Firpta.Tests
                 Find<TextBox>(f, t => t.Text == "New FIRPTA Matter").Text = "Old Matter";
                 Navigate(f, "Dashboard / Workflow");
                 Assert.EndsWith("Old Matter", f.Text);
-                f.MainMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "File").DropDownItems.OfType<ToolStripItem>().First(i => i.Text == "New Matter").PerformClick();
+                ToolStripItem newMatter = f.MainMenuStrip.Items.OfType<ToolStripMenuItem>().First(i => i.Text == "File").DropDownItems.OfType<ToolStripItem>().First(i => i.Text == "New Matter");
+                newMatter.PerformClick();
+                Assert.EndsWith("New FIRPTA Matter", f.Text);
+                Navigate(f, "1. Transaction");
+                Find<TextBox>(f, t => t.Text == "New FIRPTA Matter").Text = "Edited Matter";
+                newMatter.PerformClick();
                 Assert.EndsWith("New FIRPTA Matter", f.Text);
             }
         }

@@ -89,7 +89,7 @@ namespace Lanreria.Firpta
             double top = topPt + (height - side) / 2d;
             double yBase = 792d - top - side;
             sb.Append("1.05 w ")
-              .Append(F(left + side * 0.15d)).Append(' ').Append(F(yBase + side * PxToPt)).Append(" m ")
+              .Append(F(left + side * 0.15d)).Append(' ').Append(F(yBase + side * 0.48d)).Append(" m ")
               .Append(F(left + side * 0.38d)).Append(' ').Append(F(yBase + side * 0.20d)).Append(" l ")
               .Append(F(left + side * 0.86d)).Append(' ').Append(F(yBase + side * 0.84d)).Append(" l S\n");
         }

@@ -329,14 +329,14 @@ namespace Lanreria.Firpta
                 // /Length must match the bytes between "stream\n" and "\nendstream". The overlay
                 // is written immediately after this header for that reason.
                 string formDict = "<< /Type /XObject /Subtype /Form /FormType 1 /BBox " + media + " /Resources << /Font << /F1 " + fontObj + " 0 R /F2 " + fontBoldObj + " 0 R >> >> /Length " + overlayBytes.Length.ToString(CultureInfo.InvariantCulture) + " >>\nstream\n";
-                using (MemoryStream fs = new MemoryStream())
+                using (MemoryStream ms = new MemoryStream())
                 {
                     byte[] hdr = Ascii(formDict);
-                    fs.Write(hdr, 0, hdr.Length);
-                    fs.Write(overlayBytes, 0, overlayBytes.Length);
+                    ms.Write(hdr, 0, hdr.Length);
+                    ms.Write(overlayBytes, 0, overlayBytes.Length);
                     byte[] tail = Ascii("\nendstream");
-                    fs.Write(tail, 0, tail.Length);
-                    updates.Add(new UpdateObject(formObj, 0, fs.ToArray()));
+                    ms.Write(tail, 0, tail.Length);
+                    updates.Add(new UpdateObject(formObj, 0, ms.ToArray()));
                 }
 
                 // The overlay is drawn as a Stamp annotation whose normal appearance is the form
@@ -352,8 +352,7 @@ namespace Lanreria.Firpta
                 }
                 else
                 {
-                    PdfRef sref = templatePages[spec.SourcePageIndex];
-                    string oldDict = reader.GetDictionary(sref.Obj);
+                    string oldDict = reader.GetDictionary(sourcePageRef.Obj);
                     // The copied page gets a new /Parent under the new tree. Its original /Annots
                     // are replaced by the single overlay stamp.
                     pageDict = RemoveKey(oldDict, "Parent");
@@ -365,7 +364,7 @@ namespace Lanreria.Firpta
                     {
                         if (String.IsNullOrWhiteSpace(GetRawValue(pageDict, inherited[i])))
                         {
-                            string val = reader.GetInheritedPageValue(sref, inherited[i]);
+                            string val = reader.GetInheritedPageValue(sourcePageRef, inherited[i]);
                             if (!String.IsNullOrWhiteSpace(val)) pageDict = InsertKeyValue(pageDict, inherited[i], val);
                         }
                     }

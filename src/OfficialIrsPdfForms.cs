@@ -66,7 +66,7 @@ namespace Lanreria.Firpta
         {
             var c = new PdfOverlayCanvas();
             Party ag = WithholdingAgent(m);
-            var q = FirptaCalculator.Calculate(m);
+            var calc = FirptaCalculator.Calculate(m);
             // The city, state and postal boxes below are derived from the agent's single combined
             // line.
             string city, state, postal, country; ParseCityStateZip(ag.CityStateZip, out city, out state, out postal, out country);
@@ -87,14 +87,14 @@ namespace Lanreria.Firpta
             if (m.IrsWithholdingCertificateIssued)
                 c.TextBoxPt(223.00, 352, 381.5, 371.0, 8.0, 6.5, m.WithholdingCertificateDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), false);
             c.TextBoxPt(381.6, 352, 576.00, 371.0, 8.0, 6.5, ForeignSellers(m).Count.ToString(CultureInfo.InvariantCulture), false);
-            c.TextBoxRightPt(389.0, 394.0, 467.00, 410.0, 8.0, 6.6, Amt(q.AmountSubjectToWithholding), false);
+            c.TextBoxRightPt(389.0, 394.0, 467.00, 410.0, 8.0, 6.6, Amt(calc.AmountSubjectToWithholding), false);
             // The 10% and 15% lines are filled only when no certificate was issued. An issued
             // certificate replaces both with the checkbox line below. Any other rate fills none of
             // these three lines, and the total below is still printed.
-            if (q.Rate == 0.10m && !m.IrsWithholdingCertificateIssued) c.TextBoxRightPt(389.0, 431.0, 467.00, 446.0, 8.0, 6.6, Amt(q.Withholding), false);
-            if (q.Rate == 0.15m && !m.IrsWithholdingCertificateIssued) c.TextBoxRightPt(389.0, 443.0, 467.00, 458.0, 8.0, 6.6, Amt(q.Withholding), false);
-            if (m.IrsWithholdingCertificateIssued) { c.CheckBoxPt(344.8, 458.0, 352.8, 466.0); c.TextBoxRightPt(389.0, 455.0, 467.00, 470.0, 8.0, 6.6, Amt(q.Withholding), false); }
-            c.TextBoxRightPt(498.0, 472.0, 576.00, 486.0, 8.0, 6.6, Amt(q.Withholding), false);
+            if (calc.Rate == 0.10m && !m.IrsWithholdingCertificateIssued) c.TextBoxRightPt(389.0, 431.0, 467.00, 446.0, 8.0, 6.6, Amt(calc.Withholding), false);
+            if (calc.Rate == 0.15m && !m.IrsWithholdingCertificateIssued) c.TextBoxRightPt(389.0, 443.0, 467.00, 458.0, 8.0, 6.6, Amt(calc.Withholding), false);
+            if (m.IrsWithholdingCertificateIssued) { c.CheckBoxPt(344.8, 458.0, 352.8, 466.0); c.TextBoxRightPt(389.0, 455.0, 467.00, 470.0, 8.0, 6.6, Amt(calc.Withholding), false); }
+            c.TextBoxRightPt(498.0, 472.0, 576.00, 486.0, 8.0, 6.6, Amt(calc.Withholding), false);
             return c.Finish();
         }
 
@@ -115,9 +115,9 @@ namespace Lanreria.Firpta
         {
             var c = new PdfOverlayCanvas();
             Party ag = WithholdingAgent(m);
-            var q = FirptaCalculator.Calculate(m);
+            var calc = FirptaCalculator.Calculate(m);
             decimal sellerAmount = SellerShare(m, seller, m.AmountRealized);
-            decimal sellerTax = SellerWithholdingShare(m, seller, q.Withholding);
+            decimal sellerTax = SellerWithholdingShare(m, seller, calc.Withholding);
             c.TextBoxPt(40.0, 52, 276.0, 63.0, 7.6, 6.1, ag.Name, false);
             c.TextBoxPt(40.0, 66, 276.0, 79.0, 7.2, 5.8, ag.FullAddress().Replace("\r", " ").Replace("\n", " "), false);
             c.TextBoxCenterPt(293.0, 53.0, 309.5, 66.5, 7.5, 6.2, m.TransferDate.ToString("MM"), false);
@@ -190,16 +190,16 @@ namespace Lanreria.Firpta
             // Part 4: transaction details
             c.TextBoxCenterPt(245.00, 348, 330.00, 360.0, 7.6, 6.2, m.TransferDate.ToString("MM/dd/yyyy", CultureInfo.InvariantCulture), false);
             c.TextBoxRightPt(425.00, 348, 510.00, 360.0, 7.6, 6.2, Amt(m.AmountRealized), false);
-            string it = (m.InterestType ?? "").ToLowerInvariant();
+            string interest = (m.InterestType ?? "").ToLowerInvariant();
             // The order matters. "real property holding ..." contains "real", so the "holding"
             // exclusion sends it to the third box instead of the first. Text matching none of the
             // three leaves all boxes empty.
-            if (it.IndexOf("real") >= 0 && it.IndexOf("holding") < 0) c.CheckBoxPt(194.4, 362.499, 202.4, 370.499);
-            else if (it.IndexOf("associated") >= 0) c.CheckBoxPt(309.6, 362.499, 317.6, 370.499);
-            else if (it.IndexOf("holding") >= 0) c.CheckBoxPt(194.4, 374.498, 202.4, 382.498);
-            string pu = (m.PropertyUse ?? "").ToLowerInvariant();
-            if (pu.IndexOf("rental") >= 0 || pu.IndexOf("commercial") >= 0) c.CheckBoxPt(194.4, 386.5, 202.4, 394.5);
-            else if (pu.IndexOf("personal") >= 0 || pu.IndexOf("residence") >= 0) c.CheckBoxPt(309.6, 386.5, 317.6, 394.5);
+            if (interest.IndexOf("real") >= 0 && interest.IndexOf("holding") < 0) c.CheckBoxPt(194.4, 362.499, 202.4, 370.499);
+            else if (interest.IndexOf("associated") >= 0) c.CheckBoxPt(309.6, 362.499, 317.6, 370.499);
+            else if (interest.IndexOf("holding") >= 0) c.CheckBoxPt(194.4, 374.498, 202.4, 382.498);
+            string use = (m.PropertyUse ?? "").ToLowerInvariant();
+            if (use.IndexOf("rental") >= 0 || use.IndexOf("commercial") >= 0) c.CheckBoxPt(194.4, 386.5, 202.4, 394.5);
+            else if (use.IndexOf("personal") >= 0 || use.IndexOf("residence") >= 0) c.CheckBoxPt(309.6, 386.5, 317.6, 394.5);
             else c.CheckBoxPt(374.4, 386.5, 382.4, 394.5);
             c.TextBoxRightPt(136.6, 396.0, 295.5, 408.0, 7.5, 6.0, Amt(m.SellerAdjustedBasis), false);
             string fullProperty = (m.PropertyAddress ?? "") + (String.IsNullOrWhiteSpace(m.PropertyDescription) ? "" : " - " + m.PropertyDescription);
@@ -264,9 +264,9 @@ namespace Lanreria.Firpta
             List<string> lines = Wrap(text.Replace("\r", " ").Replace("\n", " "), maxChars, maxLines);
             for (int i = 0; i < lines.Count; i++)
             {
-                double line1 = topPt + i * lineStepPt;
-                double line0 = Math.Min(bottomPt, line1 + lineStepPt);
-                c.TextBoxPt(leftPt, line1, rightPt, line0, size, minSize, lines[i], bold);
+                double lineTop = topPt + i * lineStepPt;
+                double lineBottom = Math.Min(bottomPt, lineTop + lineStepPt);
+                c.TextBoxPt(leftPt, lineTop, rightPt, lineBottom, size, minSize, lines[i], bold);
             }
         }
 

@@ -215,7 +215,7 @@ namespace Lanreria.Firpta
         // --------------------------------------------------------------
         private static void DrawOfficialFormHeader8288(Graphics g)
         {
-            int left = 64, radarRight = 1210;
+            int left = 64, right = 1210;
             T(g, "Form", left, 62, 58, 22, 9.0f, false);
             T(g, "8288", left + 45, 42, 150, 52, 28.0f, true);
             T(g, "(Rev. January 2026)", left, 95, 165, 20, 8.5f, false);
@@ -225,7 +225,7 @@ namespace Lanreria.Firpta
             TC(g, "Go to www.irs.gov/Form8288 for instructions and the latest information.", 250, 117, 625, 26, 8.5f, true);
             Line(g, 875, 57, 875, 150, 1.2f);
             TC(g, "OMB No. 1545-0902", 883, 94, 305, 25, 8.5f, false);
-            Line(g, left, 150, radarRight, 150, 1.5f);
+            Line(g, left, 150, right, 150, 1.5f);
         }
 
         private static Bitmap Render8288Page1(Matter m)
@@ -471,24 +471,24 @@ namespace Lanreria.Firpta
                 TC(g, "Title (if applicable)", 680, signY + 96, 310, 19, 7.2f, false);
                 TC(g, "Date", 1010, signY + 96, 200, 19, 7.2f, false);
                 Line(g, left, signY + 120, right, signY + 120, 1.0f);
-                int previewY = signY + 122;
-                Line(g, 170, previewY, 170, previewY + 108, 1.0f);
-                T(g, "Paid\r\nPreparer\r\nUse Only", left, previewY + 12, 96, 80, 12.5f, true);
-                Line(g, 455, previewY, 455, previewY + 55, 0.9f); Line(g, 785, previewY, 785, previewY + 55, 0.9f); Line(g, 910, previewY, 910, previewY + 55, 0.9f); Line(g, 1070, previewY, 1070, previewY + 55, 0.9f);
-                Line(g, 170, previewY + 55, right, previewY + 55, 0.9f);
-                Line(g, 785, previewY + 55, 785, previewY + 108, 0.9f);
-                Line(g, 170, previewY + 82, right, previewY + 82, 0.9f);
-                Line(g, left, previewY + 108, right, previewY + 108, 1.1f);
-                T(g, "Preparer's name", 178, previewY + 3, 265, 16, 7.2f, false); T(g, firm.PreparerName, 178, previewY + 21, 265, 28, 8.5f, true);
-                T(g, "Preparer's signature", 463, previewY + 3, 310, 16, 7.2f, false);
-                T(g, "Date", 793, previewY + 3, 110, 16, 7.2f, false);
-                T(g, "Check", 918, previewY + 3, 54, 16, 7.2f, false); Check(g, false, 972, previewY + 7, 15); T(g, "if\nself-employed", 994, previewY + 1, 70, 35, 7f, false);
-                T(g, "PTIN", 1078, previewY + 3, 120, 16, 7.2f, false); T(g, firm.Ptin, 1078, previewY + 21, 120, 28, 8.3f, true);
-                T(g, "Firm's name", 178, previewY + 59, 110, 16, 7.2f, false); T(g, firm.FirmName, 292, previewY + 59, 480, 20, 8.3f, true);
-                T(g, "Firm's EIN", 793, previewY + 59, 100, 16, 7.2f, false); T(g, firm.FirmEin, 900, previewY + 59, 285, 20, 8.3f, true);
-                T(g, "Firm's address", 178, previewY + 86, 110, 16, 7.2f, false); T(g, firm.FullAddress(), 292, previewY + 86, 480, 20, 7.8f, true);
-                T(g, "Phone no.", 793, previewY + 86, 100, 16, 7.2f, false); T(g, firm.Phone, 900, previewY + 86, 285, 20, 8.3f, true);
-                TR(g, "Form 8288 (Rev. 1-2026)", 900, previewY + 116, 310, 18, 7.6f, false);
+                int preparerY = signY + 122;
+                Line(g, 170, preparerY, 170, preparerY + 108, 1.0f);
+                T(g, "Paid\r\nPreparer\r\nUse Only", left, preparerY + 12, 96, 80, 12.5f, true);
+                Line(g, 455, preparerY, 455, preparerY + 55, 0.9f); Line(g, 785, preparerY, 785, preparerY + 55, 0.9f); Line(g, 910, preparerY, 910, preparerY + 55, 0.9f); Line(g, 1070, preparerY, 1070, preparerY + 55, 0.9f);
+                Line(g, 170, preparerY + 55, right, preparerY + 55, 0.9f);
+                Line(g, 785, preparerY + 55, 785, preparerY + 108, 0.9f);
+                Line(g, 170, preparerY + 82, right, preparerY + 82, 0.9f);
+                Line(g, left, preparerY + 108, right, preparerY + 108, 1.1f);
+                T(g, "Preparer's name", 178, preparerY + 3, 265, 16, 7.2f, false); T(g, firm.PreparerName, 178, preparerY + 21, 265, 28, 8.5f, true);
+                T(g, "Preparer's signature", 463, preparerY + 3, 310, 16, 7.2f, false);
+                T(g, "Date", 793, preparerY + 3, 110, 16, 7.2f, false);
+                T(g, "Check", 918, preparerY + 3, 54, 16, 7.2f, false); Check(g, false, 972, preparerY + 7, 15); T(g, "if\nself-employed", 994, preparerY + 1, 70, 35, 7f, false);
+                T(g, "PTIN", 1078, preparerY + 3, 120, 16, 7.2f, false); T(g, firm.Ptin, 1078, preparerY + 21, 120, 28, 8.3f, true);
+                T(g, "Firm's name", 178, preparerY + 59, 110, 16, 7.2f, false); T(g, firm.FirmName, 292, preparerY + 59, 480, 20, 8.3f, true);
+                T(g, "Firm's EIN", 793, preparerY + 59, 100, 16, 7.2f, false); T(g, firm.FirmEin, 900, preparerY + 59, 285, 20, 8.3f, true);
+                T(g, "Firm's address", 178, preparerY + 86, 110, 16, 7.2f, false); T(g, firm.FullAddress(), 292, preparerY + 86, 480, 20, 7.8f, true);
+                T(g, "Phone no.", 793, preparerY + 86, 100, 16, 7.2f, false); T(g, firm.Phone, 900, preparerY + 86, 285, 20, 8.3f, true);
+                TR(g, "Form 8288 (Rev. 1-2026)", 900, preparerY + 116, 310, 18, 7.6f, false);
             }
             return bmp;
         }
@@ -521,7 +521,7 @@ namespace Lanreria.Firpta
                 // contract amount. The tax withheld is that seller's share among the foreign
                 // sellers only.
                 decimal sellerAmount = SellerShare(m, seller, m.AmountRealized);
-                decimal sellerWith = SellerWithholdingShare(m, seller, calc.Withholding);
+                decimal sellerWithholding = SellerWithholdingShare(m, seller, calc.Withholding);
 
                 int left = 64, top = 65, right = 1210, bottom = 625;
                 int barcodeSep = 1010, leftPartMid = 600, amountCol = 840; // left column midpoint and amount column
@@ -584,7 +584,7 @@ namespace Lanreria.Firpta
                 T(g, "Federal income tax", amountCol+27, 281, 160, 17, 7.5f, false);
                 T(g, "withheld", amountCol+27, 297, 160, 17, 7.5f, false);
                 T(g, "$", amountCol+7, 312, 14, 17, 7.5f, false);
-                TR(g, Amt(sellerWith), amountCol+26, 307, barcodeSep-amountCol-35, 22, 8.6f, true);
+                TR(g, Amt(sellerWithholding), amountCol+26, 307, barcodeSep-amountCol-35, 22, 8.6f, true);
 
                 // Foreign address and line 5
                 T(g, "Foreign address (number, street, and apt. or suite no.)", left+8, 336, leftPartMid-left-14, 17, 7.6f, false);

@@ -716,7 +716,7 @@ namespace Lanreria.Firpta
             // Each share is rounded to cents separately, so the shares can differ from the total
             // by a cent or so; e.g. 100 over three equal percents gives 33.33 each.
             if(pct>0)return Math.Round(total*Math.Max(0,seller.OwnershipPercent)/pct,2);
-            return matter.Sellers.Count>0 ? Math.Round(total/(decimal)matter.Sellers.Count,2) : 0M;
+            return matter.Sellers.Count>0 ? Math.Round(total/matter.Sellers.Count,2) : 0M;
         }
 
         /// <summary>
@@ -727,10 +727,10 @@ namespace Lanreria.Firpta
         /// </summary>
         decimal SellerAllocatedWithholding(Party seller,decimal total)
         {
-            decimal total_pct=0; int foreigners=0;
-            foreach(Party p in matter.Sellers)if(p.IsForeignPerson){foreigners++;total_pct+=Math.Max(0,p.WithholdingCreditPercent);}
-            if(total_pct>0)return Math.Round(total*Math.Max(0,seller.WithholdingCreditPercent)/total_pct,2);
-            return foreigners>0 ? Math.Round(total/(decimal)foreigners,2) : 0M;
+            decimal pct=0; int foreigners=0;
+            foreach(Party p in matter.Sellers)if(p.IsForeignPerson){foreigners++;pct+=Math.Max(0,p.WithholdingCreditPercent);}
+            if(pct>0)return Math.Round(total*Math.Max(0,seller.WithholdingCreditPercent)/pct,2);
+            return foreigners>0 ? Math.Round(total/foreigners,2) : 0M;
         }
 
         string Build8288Preview()

@@ -41,13 +41,13 @@ namespace Lanreria.Firpta
         {
             // This starts from Address1 unchecked, so a null Address1 makes the Length checks
             // throw. Party.FullAddress guards against this with "??".
-            var sb = Address1;
-            if (!string.IsNullOrWhiteSpace(Address2)) sb += (sb.Length > 0 ? ", " : "") + Address2;
+            var address = Address1;
+            if (!string.IsNullOrWhiteSpace(Address2)) address += (address.Length > 0 ? ", " : "") + Address2;
             var line2 = City;
             if (!string.IsNullOrWhiteSpace(State)) line2 += (line2.Length > 0 ? ", " : "") + State;
             if (!string.IsNullOrWhiteSpace(Zip)) line2 += (line2.Length > 0 ? " " : "") + Zip;
-            if (line2.Length > 0) sb += (sb.Length > 0 ? "\r\n" : "") + line2;
-            return sb;
+            if (line2.Length > 0) address += (address.Length > 0 ? "\r\n" : "") + line2;
+            return address;
         }
     }
 

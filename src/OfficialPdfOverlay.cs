@@ -605,14 +605,14 @@ namespace Lanreria.Firpta
             {
                 int z = q;
                 while (z < s.Length && char.IsWhiteSpace(s[z])) z++;
-                int gs = z;
+                int genStart = z;
                 while (z < s.Length && !IsDelimiter(s[z])) z++;
                 int g;
-                if (z > gs && int.TryParse(s.Substring(gs, z - gs), NumberStyles.Integer, CultureInfo.InvariantCulture, out g))
+                if (z > genStart && int.TryParse(s.Substring(genStart, z - genStart), NumberStyles.Integer, CultureInfo.InvariantCulture, out g))
                 {
-                    int rZ = z;
-                    while (rZ < s.Length && char.IsWhiteSpace(s[rZ])) rZ++;
-                    if (rZ < s.Length && s[rZ] == 'R') return rZ + 1;
+                    int rPos = z;
+                    while (rPos < s.Length && char.IsWhiteSpace(s[rPos])) rPos++;
+                    if (rPos < s.Length && s[rPos] == 'R') return rPos + 1;
                 }
             }
             if (s[p] == '/')
